@@ -9,8 +9,8 @@ namespace OpacHarvester
 {
     class Program
     {
-        const String path = "docLists\\opac.txt";
-        const String settingsPath = "settings\\connection.txt";
+        const String path = "docLists/opac.txt";
+        const String settingsPath = "settings/connection.txt";
         const String connStringFormat = "Data Source={0};Initial Catalog={1};User ID={2};Password={3}";
 
         /// <summary>
