@@ -54,7 +54,7 @@ def login(data):
     catalog = data[offset:offset + 2 * count].decode("utf-16-le")
     path = os.path.join(folder, catalog + ".db")
     create = not os.path.exists(path)
-    db = sqlite3.connect(":memory:", isolation_level=None, check_same_thread=False)
+    db = sqlite3.connect(":memory:", isolation_level=None)
     db.execute("ATTACH DATABASE ? AS dbo", (path,))
     if create:
         with open(schema, encoding="utf-8") as f:
@@ -117,6 +117,6 @@ def serve(sock):
             pass
 
 
-listener = socket.create_server(("localhost", port), reuse_port=False)
+listener = socket.create_server(("localhost", port))
 while True:
     threading.Thread(target=serve, args=(listener.accept()[0],), daemon=True).start()
