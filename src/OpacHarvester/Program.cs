@@ -72,7 +72,7 @@ namespace OpacHarvester
                     return;
                 }
 
-                SqlConnection conn = new SqlConnection(connString);
+                using SqlConnection conn = new SqlConnection(connString);
                 try
                 {
                     using (var sr = new StreamReader(path))
@@ -86,7 +86,7 @@ namespace OpacHarvester
                             try
                             {
                                 // The connection is opened and closed for every record; if an
-                                // insert fails the program returns with the connection still open.
+                                // insert fails it is closed when the program returns.
                                 conn.Open();
                                 using (SqlCommand cmd = new SqlCommand("INSERT INTO [dbo].[Document]([protocol_id],[url],[xml])  VALUES(3,@url,@xml)", conn))
                                 {

@@ -96,7 +96,7 @@ namespace Solverel.Vivaldi.Library
 
             // Single() throws unless exactly one 000 line survived the filter, so a record without
             // a leader or with two fails the whole load.
-            var leader = new XElement("leader", 
+            var leader = new XElement(ns + "leader", 
                 lines
                 .Where(e => e.tag == "000")
                 .Single()
