@@ -53,16 +53,13 @@ namespace OpacHarvester
                                 condition = false;
                         }
 
-                        var setting0 = tmp;
-                        tmp = sr.ReadLine();
-                        var setting1 = tmp;
-                        tmp = sr.ReadLine();
-                        var setting2 = tmp;
-                        tmp = sr.ReadLine();
-                        var setting3 = tmp;
+                        var server = tmp;
+                        var database = sr.ReadLine();
+                        var userName = sr.ReadLine();
+                        var password = sr.ReadLine();
                         // The four lines after the comments are server, database, user and
                         // password, in that order.
-                        connString = String.Format(connStringFormat, setting0, setting1, setting2, setting3);
+                        connString = String.Format(connStringFormat, server, database, userName, password);
                     }
                 }
                 catch (Exception e)
